@@ -1,0 +1,32 @@
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using Think.PDAServer.Client.Data;
+using System.Security.Cryptography.X509Certificates;
+
+namespace Think.PDAServer.Client
+{
+  /// <summary>
+  /// Protocol commands exchanged with the server; renumbering or reordering members changes their
+  /// underlying integer values.
+  /// </summary>
+  internal enum Command
+   {
+      WELCOME,
+      KEY,
+      SESSIONS_LIST,
+      STOPSESSION,
+      STOPALLSESSIONS,
+      /// <summary>
+      /// A session transfer goes through a start marker, transfer steps, then an end marker.
+      /// </summary>
+      HAVINGSESSION_START,
+      HAVINGSESSION,
+      HAVINGSESSION_END,
+      BYE,
+      KILL,
+      PING_CONN,
+      PING,
+      PONG
+   }
+}
