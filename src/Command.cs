@@ -27,6 +27,10 @@ namespace Think.PDAServer.Client
       KILL,
       PING_CONN,
       PING,
-      PONG
+      PONG,
+      /// <summary>
+      /// Answer to WELCOME from a server that talks without encryption.
+      /// </summary>
+      ITWORKING
    }
 }
