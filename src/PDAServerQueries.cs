@@ -55,13 +55,13 @@ namespace Think.PDAServer.Client
 
             using (var cli = new PdaServerClient(_address, _port, _logger))
             {
-                cli.Ready.WaitOne();
+                WaitHandle.WaitAny(new[] { cli.Ready, ct.GetValueOrDefault().WaitHandle });
 
                 cli.SendCommand(new CommCommand { Command = Command.SESSIONS_LIST });
 
                 while (cli.Socket.Connected)
                 {
-                    await Task.Delay(10);
+                    await Task.Delay(10).ConfigureAwait(false);
                     if (ct.HasValue)
                         if (ct.Value.IsCancellationRequested)
                             break;
@@ -113,13 +113,13 @@ namespace Think.PDAServer.Client
         {
             using (var cli = new PdaServerClient(_address, _port, _logger))
             {
-                cli.Ready.WaitOne();
+                WaitHandle.WaitAny(new[] { cli.Ready, ct.GetValueOrDefault().WaitHandle });
 
                 cli.SendCommand(new CommCommand { Command = Command.STOPSESSION, Arguments = new object[] { sessionId, message ?? string.Empty } });
 
                 while (cli.Socket.Connected)
                 {
-                    await Task.Delay(10);
+                    await Task.Delay(10).ConfigureAwait(false);
                     if (ct.HasValue)
                         if (ct.Value.IsCancellationRequested)
                             break;
@@ -154,13 +154,13 @@ namespace Think.PDAServer.Client
         {
             using (var cli = new PdaServerClient(_address, _port, _logger))
             {
-                cli.Ready.WaitOne();
+                WaitHandle.WaitAny(new[] { cli.Ready, ct.GetValueOrDefault().WaitHandle });
 
                 cli.SendCommand(new CommCommand { Command = Command.STOPALLSESSIONS, Arguments = new object[] { message ?? string.Empty } });
 
                 while (cli.Socket.Connected)
                 {
-                    await Task.Delay(10);
+                    await Task.Delay(10).ConfigureAwait(false);
                     if (ct.HasValue)
                         if (ct.Value.IsCancellationRequested)
                             break;
@@ -194,13 +194,13 @@ namespace Think.PDAServer.Client
         {
             using (var cli = new PdaServerClient(_address, _port, _logger))
             {
-                cli.Ready.WaitOne();
+                WaitHandle.WaitAny(new[] { cli.Ready, ct.GetValueOrDefault().WaitHandle });
 
                 cli.SendCommand(new CommCommand { Command = Command.PING_CONN });
 
                 while (cli.Socket.Connected)
                 {
-                    await Task.Delay(10);
+                    await Task.Delay(10).ConfigureAwait(false);
                     if (ct.HasValue)
                         if (ct.Value.IsCancellationRequested)
                             break;

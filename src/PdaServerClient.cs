@@ -141,6 +141,7 @@ namespace Think.PDAServer.Client
             finally
             {
                 Close();
+                Ready.Set(); //wakes whoever still waits on a handshake that will not come
             }
         }
 

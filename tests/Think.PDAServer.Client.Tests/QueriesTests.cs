@@ -1,8 +1,10 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Think.PDAServer.Stubs;
 using Xunit;
 
@@ -71,6 +73,48 @@ namespace Think.PDAServer.Client.Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             Assert.Throws<SocketException>(() => new PDAServerQueries(IPAddress.Loopback, (ushort)port, null).Ping());
+        }
+
+        [Fact]
+        public async Task PingEndsWhenTheHandshakeStallsOrFails()
+        {
+            static PDAServerQueries Listening(out TcpListener listener)
+            {
+                listener = new(IPAddress.Loopback, 0);
+                listener.Start();
+                return new(IPAddress.Loopback, (ushort)((IPEndPoint)listener.LocalEndpoint).Port, null);
+            }
+
+            var silent = Task.Run(() => Listening(out _).Ping(TimeSpan.FromMilliseconds(300)));
+            Assert.False(await silent.WaitAsync(TimeSpan.FromSeconds(10)));
+
+            var queries = Listening(out var broken);
+            _ = Task.Run(() => broken.AcceptSocket().Send("1\r\n"u8.ToArray()));
+            var failed = Task.Run(() => queries.PingAsync());
+            await Assert.ThrowsAsync<InvalidDataException>(() => failed.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
+        public void SyncCallReturnsOnAThreadWhoseContextIsBlocked()
+        {
+            var queries = StartServer();
+            bool alive = false;
+            var ui = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+                alive = queries.Ping();
+            }) { IsBackground = true };
+            ui.Start();
+
+            Assert.True(ui.Join(TimeSpan.FromSeconds(10)) && alive);
+        }
+
+        /// <summary>
+        /// A UI thread's context while that thread is blocked: what is posted to it never runs.
+        /// </summary>
+        class BlockedContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) { }
         }
     }
 }
