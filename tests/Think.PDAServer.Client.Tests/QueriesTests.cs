@@ -30,6 +30,13 @@ namespace Think.PDAServer.Client.Tests
             return new(IPAddress.Loopback, (ushort)server.Port, null);
         }
 
+        static PDAServerQueries Listening(out TcpListener listener)
+        {
+            listener = new(IPAddress.Loopback, 0);
+            listener.Start();
+            return new(IPAddress.Loopback, (ushort)((IPEndPoint)listener.LocalEndpoint).Port, null);
+        }
+
         static string[] SessionIds(PDAServerQueries queries) => queries.GetSessions().Select(s => s.SessionId).ToArray();
 
         [Theory]
@@ -68,23 +75,14 @@ namespace Think.PDAServer.Client.Tests
         {
             Assert.True(StartServer().Ping());
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var nothing = Listening(out var listener);
             listener.Stop();
-            Assert.Throws<SocketException>(() => new PDAServerQueries(IPAddress.Loopback, (ushort)port, null).Ping());
+            Assert.Throws<SocketException>(() => nothing.Ping());
         }
 
         [Fact]
         public async Task PingEndsWhenTheHandshakeStallsOrFails()
         {
-            static PDAServerQueries Listening(out TcpListener listener)
-            {
-                listener = new(IPAddress.Loopback, 0);
-                listener.Start();
-                return new(IPAddress.Loopback, (ushort)((IPEndPoint)listener.LocalEndpoint).Port, null);
-            }
-
             var silent = Task.Run(() => Listening(out _).Ping(TimeSpan.FromMilliseconds(300)));
             Assert.False(await silent.WaitAsync(TimeSpan.FromSeconds(10)));
 
