@@ -1,9 +1,3 @@
-using System.Net.Sockets;
-using System.Security.Authentication;
-using System.Security.Cryptography;
-using Think.PDAServer.Client.Data;
-using System.Security.Cryptography.X509Certificates;
-
 namespace Think.PDAServer.Client
 {
   /// <summary>
