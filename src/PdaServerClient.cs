@@ -23,7 +23,7 @@ namespace Think.PDAServer.Client
         LinkedList<CommCommand> _received = new();
 
         volatile bool _running = true;
-        bool _prevCharIsACarretReturn;
+        bool _prevCharIsACarriageReturn;
 
         MemoryStream _localRecBuf = new();
         int _nextPacketLength = -1;
@@ -77,9 +77,9 @@ namespace Think.PDAServer.Client
 
                             if (inByte == 0xd)
                             {
-                                _prevCharIsACarretReturn = true;
+                                _prevCharIsACarriageReturn = true;
                             }
-                            else if (inByte == 0xa && _prevCharIsACarretReturn)
+                            else if (inByte == 0xa && _prevCharIsACarriageReturn)
                             {
                                 var incoming = _localRecBuf.ToArray();
 
@@ -125,7 +125,7 @@ namespace Think.PDAServer.Client
                             }
                             else
                             {
-                                _prevCharIsACarretReturn = false;
+                                _prevCharIsACarriageReturn = false;
                                 _localRecBuf.WriteByte(inByte);
                             }
                         }
